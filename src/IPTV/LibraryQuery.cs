@@ -3,9 +3,6 @@ using Iptv.Models;
 
 namespace Iptv.Services;
 
-public sealed record CountryOption(string Key, string Display);
-public sealed record YearOption(string Key, string Display, int From, int To);
-
 public static class LibraryQuery
 {
     private static readonly CompareInfo Compare = CultureInfo.GetCultureInfo("sv-SE").CompareInfo;

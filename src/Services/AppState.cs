@@ -294,6 +294,30 @@ public sealed class AppState : ObservableObject
 
     public void ToggleFavorite(MediaItem item) => SetFavorite(item, !item.IsFavorite);
 
+    /// <summary>
+    /// What the series page shows. Xtream: asks the active subscription for the seasons and episodes.
+    /// M3U, or on a failure: what the item itself holds.
+    /// </summary>
+    public async Task<SeriesDetails> GetSeriesDetailsAsync(MediaItem series)
+    {
+        var own = new SeriesDetails(new(series.Year, series.Genre, series.Rating, series.Plot, null, null, series.Logo),
+            [], series.Episodes, null);
+        if (series.Episodes.Count > 0 || Active is not { Type: SourceType.Xtream } sub
+            || sub.XtreamCredentials() is not (var server, var user, var pass))
+            return own;
+        try
+        {
+            var d = await new XtreamClient(server, user, pass).GetSeriesInfoAsync(series.Id);
+            return new SeriesDetails(new(d.Year, d.Genre, d.Rating, d.Plot, d.Cast, d.Director, d.Cover),
+                d.Seasons, series.Episodes, d.Backdrop);
+        }
+        catch (Exception ex)
+        {
+            Log.Info("Seriens avsnitt kunde inte hämtas: " + Http.Describe(ex));
+            return own;
+        }
+    }
+
     public void RememberChannel(MediaItem channel)
     {
         var sub = Active;
@@ -337,4 +361,10 @@ public sealed class AppState : ObservableObject
     }
 
     public static AppState Current { get; } = new();
+}
+
+/// <summary>A series page's content: its details, its seasons (Xtream) or its own episodes (M3U), and the backdrop.</summary>
+public sealed record SeriesDetails(SeriesDetails.Info Item, List<Season> Seasons, List<Episode> Episodes, string? Cover)
+{
+    public sealed record Info(int? Year, string? Genre, double? Rating, string? Plot, string? Cast, string? Director, string? Poster);
 }

@@ -13,6 +13,9 @@ public static partial class EpgService
     [System.Text.RegularExpressions.GeneratedRegex(@"/(\d+)(?:\.\w{2,4})?$")]
     private static partial System.Text.RegularExpressions.Regex StreamIdRegex();
 
+    /// <summary>Whether the subscription can give a programme guide: it has Xtream credentials.</summary>
+    public static bool IsAvailable(Subscription? sub) => sub?.XtreamCredentials() != null;
+
     public static async Task<List<EpgEntry>> GetAsync(Subscription sub, MediaItem channel, CancellationToken ct = default)
     {
         if (sub?.XtreamCredentials() is not (var baseUrl, var user, var pass)) return [];
@@ -40,7 +43,7 @@ public static partial class EpgService
     /// </summary>
     static string? StreamId(Subscription sub, MediaItem channel)
     {
-        if (sub.Type == SubscriptionType.Xtream) return channel.Id;
+        if (sub.Type == SourceType.Xtream) return channel.Id;
         if (string.IsNullOrEmpty(channel.Url)) return null;
         // Ta bort ev. query-del ("?") innan vi letar efter "/<id>.ext".
         var url = channel.Url;

@@ -95,7 +95,7 @@ public partial class LiveView : UserControl
     private void BuildCategories()
     {
         var library = _state.Library;
-        var (categories, _) = LibraryQuery.Categories(library, ContentKind.Live, _country);
+        var (categories, _, _) = LibraryQuery.Categories(library, ContentKind.Live, _country);
         var inCountry = LibraryQuery.InCountry(library, ContentKind.Live, _country).ToList();
         var counts = inCountry.GroupBy(i => i.CategoryId).ToDictionary(g => g.Key, g => g.Count());
 
@@ -293,4 +293,19 @@ public partial class LiveView : UserControl
         EpgMessage.Visibility = entries.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
+    /// <summary>The nearest T above the element in the visual tree, or null.</summary>
+    public static T? FindParent<T>(DependencyObject? element) where T : DependencyObject
+    {
+        while (element != null && element is not T)
+            element = element is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                ? System.Windows.Media.VisualTreeHelper.GetParent(element)
+                : LogicalTreeHelper.GetParent(element);
+        return element as T;
+    }
+}
+
+/// <summary>Segoe MDL2 Assets glyphs of the category rows.</summary>
+public static class Glyph
+{
+    public const string All = "\uE71D";
 }

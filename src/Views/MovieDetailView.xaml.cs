@@ -65,12 +65,12 @@ public partial class MovieDetailView : UserControl
 
     async Task LoadAsync()
     {
-        var creds = AppState.Current.Active is { Type: SubscriptionType.Xtream } s ? s.XtreamCredentials() : null;
+        var creds = AppState.Current.Active is { Type: SourceType.Xtream } s ? s.XtreamCredentials() : null;
         if (creds == null) { LoadingText.Visibility = Visibility.Collapsed; return; }
 
         try
         {
-            var client = new Services.XtreamClient(creds.Value.server, creds.Value.user, creds.Value.pass);
+            var client = new Services.XtreamClient(creds.Value.Server, creds.Value.User, creds.Value.Pass);
             var info = await client.GetMovieInfoAsync(_item.Id);
             if (!string.IsNullOrWhiteSpace(info.Plot)) PlotText.Text = info.Plot;
             if (!string.IsNullOrWhiteSpace(info.Director))

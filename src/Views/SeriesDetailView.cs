@@ -187,4 +187,16 @@ public partial class SeriesDetailView : UserControl
     }
 
     private void Back_Click(object sender, RoutedEventArgs e) => _back();
+
+    /// <summary>The first T below the element in the visual tree, or null.</summary>
+    private static T? FindChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if ((child as T ?? FindChild<T>(child)) is { } found)
+                return found;
+        }
+        return null;
+    }
 }

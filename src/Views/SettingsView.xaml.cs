@@ -137,7 +137,7 @@ public partial class SettingsView : UserControl
     {
         CheckNowButton.IsEnabled = false;
         UpdateStatus.Text = "Letar …";
-        var text = await MainWindow.Instance.CheckForUpdateAsync(userInitiated: true);
+        var text = await MainWindow.Instance.CheckForUpdateAsync(manual: true);
         UpdateStatus.Text = text;
         CheckNowButton.IsEnabled = true;
     }

@@ -123,7 +123,7 @@ public partial class VodView : UserControl
     private void BuildCategories()
     {
         var library = _state.Library;
-        var (ordered, sorted) = LibraryQuery.Categories(library, _kind, _country);
+        var (ordered, sorted, _) = LibraryQuery.Categories(library, _kind, _country);
         var inCountry = LibraryQuery.InCountry(library, _kind, _country).ToList();
         var counts = inCountry.GroupBy(i => i.CategoryId).ToDictionary(g => g.Key, g => g.Count());
 

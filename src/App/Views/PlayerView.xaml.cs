@@ -612,7 +612,7 @@ namespace Iptv.Views
             try
             {
                 spus = Playback.Player.SpuDescription
-                    .Select(t => (t.Id, t.Name ?? ""))
+                    .Select(t => (t.Id, Name: t.Name ?? ""))
                     .Where(t => t.Id >= 0 && !IsDisable(t.Name))
                     .ToList();
             }
