@@ -8,7 +8,7 @@ namespace Iptv.Services;
 /// <summary>Settings and subscriptions in one JSON file (AppPaths.DataFile).</summary>
 public static class DataStore
 {
-    internal static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
 
     public static AppData Load()
     {
