@@ -81,6 +81,7 @@ public static partial class PlaylistLoader
 
         var lib = new Library { SubscriptionId = sub.Id, UpdatedAt = DateTime.Now };
         var shows = new Dictionary<string, MediaItem>();
+        var groups = new HashSet<(ContentKind, string)>();
         bool header = false;
         int count = 0;
         Dictionary<string, string>? attributes = null;
@@ -94,7 +95,7 @@ public static partial class PlaylistLoader
                 (attributes, name) = ParseInfo(line);
             else if (line.Length > 0 && line[0] != '#' && attributes != null)
             {
-                Add(lib, shows, attributes, name, line);
+                Add(lib, shows, groups, attributes, name, line);
                 attributes = null;
                 if (++count % 5000 == 0)
                     progress.Report($"Läser spellistan … {Format.Count(count)} poster");
@@ -122,7 +123,8 @@ public static partial class PlaylistLoader
         return (attributes, "");
     }
 
-    private static void Add(Library lib, Dictionary<string, MediaItem> shows, Dictionary<string, string> a, string name, string url)
+    private static void Add(Library lib, Dictionary<string, MediaItem> shows, HashSet<(ContentKind, string)> groups,
+        Dictionary<string, string> a, string name, string url)
     {
         if (name.Length == 0)
             name = a.GetValueOrDefault("tvg-name") ?? "";
@@ -130,7 +132,7 @@ public static partial class PlaylistLoader
         var kind = path.Contains("/movie/", StringComparison.OrdinalIgnoreCase) ? ContentKind.Movie
             : path.Contains("/series/", StringComparison.OrdinalIgnoreCase) ? ContentKind.Series : ContentKind.Live;
         var group = a.GetValueOrDefault("group-title")?.Trim() ?? "";
-        if (group.Length > 0 && !lib.CategoriesOf(kind).Exists(c => c.Id == group))
+        if (group.Length > 0 && groups.Add((kind, group)))
             lib.CategoriesOf(kind).Add(new Category { Id = group, Name = group, Country = Countries.Detect(group) });
 
         var file = Path.GetFileNameWithoutExtension(path);
