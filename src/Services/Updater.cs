@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace Iptv.Services;
@@ -13,6 +14,8 @@ public sealed class UpdateInfo
     public string Notes { get; init; } = "";
     public string PageUrl { get; init; } = "";
     public string InstallerUrl { get; init; } = "";
+    /// <summary>The installer's SHA-256, in hex, as the manifest gives it.</summary>
+    public string Sha256 { get; init; } = "";
 }
 
 /// <summary>Looks for a new version in the update manifest, downloads the installer and runs it.</summary>
@@ -36,6 +39,7 @@ public static class Updater
             Notes = root.Str("notes") ?? "",
             PageUrl = Resolve(manifest, root.NonEmpty("page")),
             InstallerUrl = Resolve(manifest, root.NonEmpty("installer")),
+            Sha256 = root.NonEmpty("sha256") ?? "",
         };
     }
 
@@ -48,11 +52,14 @@ public static class Updater
     private static string Resolve(Uri manifest, string? address) =>
         address == null ? "" : new Uri(manifest, address).AbsoluteUri;
 
-    /// <summary>Downloads the installer to a temporary file, reporting how much has come; returns its path.</summary>
+    /// <summary>Downloads the installer to a temporary file, reporting how much has come; returns its path
+    /// once its SHA-256 is the manifest's, else deletes it and throws.</summary>
     public static async Task<string> DownloadAsync(UpdateInfo info, IProgress<(double Percent, string Status)> progress)
     {
         if (info.InstallerUrl.Length == 0)
             throw new InvalidDataException("Uppdateringsfilen anger ingen installationsfil.");
+        if (info.Sha256.Length == 0)
+            throw new InvalidDataException("Uppdateringsfilen anger ingen kontrollsumma för installationsfilen.");
         using var response = await Http.Client.GetAsync(info.InstallerUrl, HttpCompletionOption.ResponseHeadersRead);
         response.EnsureSuccessStatusCode();
         var total = response.Content.Headers.ContentLength ?? 0;
@@ -61,6 +68,7 @@ public static class Updater
 
         await using (var source = await response.Content.ReadAsStreamAsync())
         await using (var target = File.Create(path))
+        using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
         {
             var buffer = new byte[81920];
             long done = 0;
@@ -68,11 +76,18 @@ public static class Updater
             while ((n = await source.ReadAsync(buffer)) > 0)
             {
                 await target.WriteAsync(buffer.AsMemory(0, n));
+                hash.AppendData(buffer, 0, n);
                 done += n;
                 var percent = total > 0 ? done * 100.0 / total : 0;
                 progress.Report((percent, total > 0
                     ? $"Laddar ner … {Mb(done)} av {Mb(total)}"
                     : $"Laddar ner … {Mb(done)}"));
+            }
+            if (!Convert.ToHexString(hash.GetHashAndReset()).Equals(info.Sha256, StringComparison.OrdinalIgnoreCase))
+            {
+                target.Close();
+                File.Delete(path);
+                throw new InvalidDataException("Installationsfilen stämmer inte med uppdateringsfilens kontrollsumma.");
             }
         }
         progress.Report((100, "Nedladdningen är klar."));

@@ -120,6 +120,7 @@ public sealed class Server : IDisposable
                     version = update.Version,
                     notes = update.Notes,
                     installer = $"installer/IPTV-Player-{update.Version}-setup.exe",
+                    sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Installer(update))),
                     page = "notes.html",
                 });
             case "/notes.html":
@@ -128,12 +129,15 @@ public sealed class Server : IDisposable
                 return new Reply(200, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(html));
         }
         if (path.StartsWith("/installer/", StringComparison.Ordinal) && path.Length > "/installer/".Length)
-        {
-            var body = new byte[update.InstallerSize];
-            for (var i = 0; i < body.Length; i++) body[i] = (byte)(i * 7 + 13);
-            return new Reply(200, "application/octet-stream", body);
-        }
+            return new Reply(200, "application/octet-stream", Installer(update));
         return Media(path);
+    }
+
+    private static byte[] Installer(UpdateInfo update)
+    {
+        var body = new byte[update.InstallerSize];
+        for (var i = 0; i < body.Length; i++) body[i] = (byte)(i * 7 + 13);
+        return body;
     }
 
     private bool LoggedIn(NameValueCollection q) =>

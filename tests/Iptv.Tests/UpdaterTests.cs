@@ -40,5 +40,9 @@ public class UpdaterTests
         Assert.Equal(reports.Select(r => r.Percent).Order(), reports.Select(r => r.Percent));
         Assert.Contains(" av ", reports[^2].Status);
         File.Delete(path);
+
+        var tampered = new UpdateInfo { Version = "9.9.0", InstallerUrl = (await Updater.CheckAsync())!.InstallerUrl, Sha256 = new string('0', 64) };
+        await Assert.ThrowsAsync<InvalidDataException>(() => Updater.DownloadAsync(tampered, reports));
+        Assert.False(File.Exists(path));
     }
 }

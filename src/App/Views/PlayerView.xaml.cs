@@ -855,11 +855,12 @@ namespace Iptv.Views
             var epg = await EpgService.GetAsync(_state.Active, channel, cts.Token);
             if (cts.IsCancellationRequested || !ReferenceEquals(_channel, channel)) return;
             _epg = epg;
-            UpdateEpgDisplay();
+            UpdateEpgDisplay(refetch: false);
             _epgTimer.Start();
         }
 
-        private void UpdateEpgDisplay()
+        /// <summary>Shows now/next; <paramref name="refetch"/> is false right after a fetch, so that only the timer fetches again.</summary>
+        private void UpdateEpgDisplay(bool refetch = true)
         {
             if (_channel is null) return;
             var now = SystemDateTime.Now;
@@ -871,7 +872,7 @@ namespace Iptv.Views
                 NowProgress.Visibility = Visibility.Collapsed;
                 NowTime.Text = NowDesc.Text = NextTitle.Text = NextTime.Text = LaterText.Text = "";
                 // Cached past programmes only – refetch for fresh data
-                if (_epg.Count > 0) _ = LoadEpgAsync(_channel);
+                if (refetch && _epg.Count > 0) _ = LoadEpgAsync(_channel);
                 return;
             }
             if (current != null)
@@ -892,7 +893,7 @@ namespace Iptv.Views
             NextTime.Text = later?.TimeText ?? "";
             LaterText.Text = next.Count > 1 ? $"Sedan: {next[1].Start:HH:mm} {next[1].Title}" : "";
             // Programmet är snart slut: hämta guiden på nytt.
-            if (current != null && current.End <= now.AddSeconds(5))
+            if (refetch && current != null && current.End <= now.AddSeconds(5))
                 _ = LoadEpgAsync(_channel);
         }
     }
