@@ -33,7 +33,8 @@ public class UpdaterTests
         TestSetup.Fresh().Settings.UpdateUrl = TestSetup.Server.BaseUrl + "/update.json";
         var reports = new Reports<(double Percent, string Status)>();
 
-        var path = await Updater.DownloadAsync((await Updater.CheckAsync())!, reports);
+        var info = (await Updater.CheckAsync())!;
+        var path = await Updater.DownloadAsync(info, reports);
 
         Assert.Equal(Offered.InstallerSize, new FileInfo(path).Length);
         Assert.Equal(100, reports[^1].Percent);
@@ -41,7 +42,7 @@ public class UpdaterTests
         Assert.Contains(" av ", reports[^2].Status);
         File.Delete(path);
 
-        var tampered = new UpdateInfo { Version = "9.9.0", InstallerUrl = (await Updater.CheckAsync())!.InstallerUrl, Sha256 = new string('0', 64) };
+        var tampered = new UpdateInfo { Version = info.Version, InstallerUrl = info.InstallerUrl, Sha256 = new string('0', 64) };
         await Assert.ThrowsAsync<InvalidDataException>(() => Updater.DownloadAsync(tampered, reports));
         Assert.False(File.Exists(path));
     }
