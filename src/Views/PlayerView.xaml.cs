@@ -10,9 +10,7 @@ using Iptv.Infrastructure;
 using Iptv.Models;
 using Iptv.Services;
 using LibVLCSharp.Shared;
-using SystemTimer = System.Windows.Threading.DispatcherTimer;
-using TimeSpan = System.TimeSpan;
-using SystemDateTime = System.DateTime;
+using System.Windows.Threading;
 
 namespace Iptv.Views
 {
@@ -35,17 +33,17 @@ namespace Iptv.Views
         private MediaItem? _progressSeries;
         private Episode? _progressEpisode;
         private long _resumeTo, _lastTime, _length;
-        private SystemDateTime _lastReport;
+        private DateTime _lastReport;
         private string? _subKey;
         // Hur länge uppspelningen har försökt starta, i loggen.
         private readonly Stopwatch _playClock = new();
         private readonly AppState _state = AppState.Current;
-        private readonly SystemTimer _hideTimer = new() { Interval = TimeSpan.FromSeconds(3) };
-        private readonly SystemTimer _epgTimer = new() { Interval = TimeSpan.FromSeconds(30) };
+        private readonly DispatcherTimer _hideTimer = new() { Interval = TimeSpan.FromSeconds(3) };
+        private readonly DispatcherTimer _epgTimer = new() { Interval = TimeSpan.FromSeconds(30) };
         // Återanslutning av en live-kanal efter en kort paus.
-        private readonly SystemTimer _retryTimer = new() { Interval = TimeSpan.FromSeconds(2) };
-        private readonly SystemTimer _toastTimer = new() { Interval = TimeSpan.FromSeconds(8) };
-        private readonly SystemTimer _subTimer = new() { Interval = TimeSpan.FromSeconds(1.5) };
+        private readonly DispatcherTimer _retryTimer = new() { Interval = TimeSpan.FromSeconds(2) };
+        private readonly DispatcherTimer _toastTimer = new() { Interval = TimeSpan.FromSeconds(8) };
+        private readonly DispatcherTimer _subTimer = new() { Interval = TimeSpan.FromSeconds(1.5) };
         private readonly Debouncer _search = new(200);
         private List<EpgEntry> _epg = [];
 
@@ -118,7 +116,7 @@ namespace Iptv.Views
             if (pending != null)
             {
                 _pending = null;
-                _ = Dispatcher.InvokeAsync(pending, System.Windows.Threading.DispatcherPriority.Background);
+                _ = Dispatcher.InvokeAsync(pending, DispatcherPriority.Background);
             }
         }
 
@@ -164,10 +162,9 @@ namespace Iptv.Views
             PrevButton.IsEnabled = NextButton.IsEnabled = true;
             SeekRow.Visibility = Visibility.Collapsed;
             InfoPanel.Visibility = _isLive && !_fullscreen ? Visibility.Visible : Visibility.Collapsed;
-            var prev = PrevButton; var next = NextButton;
             var vis = _isLive && req.Channels is { Count: > 1 } || req.Episodes is { Count: > 1 }
                 ? Visibility.Visible : Visibility.Collapsed;
-            next.Visibility = vis; prev.Visibility = vis;
+            NextButton.Visibility = vis; PrevButton.Visibility = vis;
 
             if (_isLive) PlayChannel(req.Item);
             else if (req.Episodes is { Count: > 0 }) PlayEpisode(req.EpisodeIndex);
@@ -375,7 +372,7 @@ namespace Iptv.Views
                 _retryTimer.Start();
                 return;
             }
-            bool expired = _state.Active is { ExpiresAt: { } exp } && exp < SystemDateTime.Now;
+            bool expired = _state.Active is { ExpiresAt: { } exp } && exp < DateTime.Now;
             ShowError(expired
                 ? "Kunde inte spela upp. Abonnemanget verkar ha gått ut."
                 : _isLive
@@ -391,7 +388,7 @@ namespace Iptv.Views
             {
                 _lastTime = time;
                 // Report progress periodically so it survives a crash or power loss
-                if (SystemDateTime.Now - _lastReport > TimeSpan.FromSeconds(5)) SaveProgress(false);
+                if (DateTime.Now - _lastReport > TimeSpan.FromSeconds(5)) SaveProgress(false);
             }
             if (_seeking) return;
             _updatingSeek = true;
@@ -419,7 +416,7 @@ namespace Iptv.Views
         {
             if (_progressKey != null && _lastTime > 0)
                 WatchProgress.Report(_progressKey, _lastTime, _length, _progressSeries, _progressEpisode);
-            _lastReport = SystemDateTime.Now;
+            _lastReport = DateTime.Now;
             if (commit) WatchProgress.Commit();
         }
 
@@ -829,7 +826,7 @@ namespace Iptv.Views
                 var q = ChannelSearch.Text.Trim();
                 ChannelList.ItemsSource = q.Length > 0
                     ? _req.Channels.Where(c => LibraryQuery.Matches(c.Name, q)).ToList()
-                    : (System.Collections.IEnumerable)_req.Channels;
+                    : _req.Channels;
                 if (_channel != null) ChannelList.SelectedItem = _channel;
             });
         }
@@ -863,7 +860,7 @@ namespace Iptv.Views
         private void UpdateEpgDisplay(bool refetch = true)
         {
             if (_channel is null) return;
-            var now = SystemDateTime.Now;
+            var now = DateTime.Now;
             var current = _epg.FirstOrDefault(x => x.Start <= now && x.End > now);
             var next = _epg.Where(x => x.Start > now).OrderBy(x => x.Start).ToList();
             if (current is null && next.Count == 0)
