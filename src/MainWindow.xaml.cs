@@ -240,7 +240,7 @@ public partial class MainWindow : Window
         // utom Escape och F11.
         if (PlayerHost.Visibility == Visibility.Visible && _player != null)
         {
-            if (Keyboard.FocusedElement is System.Windows.Controls.TextBox
+            if (Keyboard.FocusedElement is TextBox
                 && e.Key is not (Key.Escape or Key.F11))
                 return;
             if (_player.HandleKey(e.Key)) e.Handled = true;
@@ -331,7 +331,7 @@ public partial class MainWindow : Window
             _installing = false;
             UpdateButtons.IsEnabled = true;
             UpdateProgress.Visibility = Visibility.Collapsed;
-            UpdateText.Text = $"Uppdateringen misslyckades.";
+            UpdateText.Text = "Uppdateringen misslyckades.";
             MessageBox.Show(this, $"Uppdateringen kunde inte laddas ner eller installeras.\n\n{ex.Message}",
                 AppInfo.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
         }

@@ -127,10 +127,10 @@ public static partial class Countries
         if (first.Success && Aliases.TryGetValue(first.Groups[1].Value, out var country) && first.Groups[1].Value.Length >= 4)
             return country;
 
-        var code2 = CodeWordRegex().Match(name);
-        if (code2.Success)
+        var codeWord = CodeWordRegex().Match(name);
+        if (codeWord.Success)
         {
-            var code = Known(code2.Groups[1].Value);
+            var code = Known(codeWord.Groups[1].Value);
             if (code != null)
                 return code;
         }

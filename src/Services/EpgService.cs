@@ -99,8 +99,7 @@ internal static class Json
     {
         var s = e.Str(name);
         if (string.IsNullOrWhiteSpace(s)) return null;
-        return double.TryParse(s.Replace(',', '.'), System.Globalization.NumberStyles.Float,
-            System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
+        return double.TryParse(s.Replace(',', '.'), System.Globalization.NumberStyles.Float, Inv, out var d) ? d : null;
     }
 
     public static JsonElement? Obj(this JsonElement e, string name)

@@ -110,9 +110,9 @@ public static class LibraryQuery
         // De sex senaste årtalen ett och ett – ofta är man ute efter årets.
         for (int y = current; y >= current - 5; y--)
             opts.Add(new(y.ToString(), y.ToString(), y, y));
-        int sept0 = (current - 6) / 10 * 10;
-        opts.Add(new($"{sept0}s", $"{sept0}–{current - 6}", sept0, current - 6));
-        for (int d = sept0 - 10; d >= 1960; d -= 10)
+        int decade = (current - 6) / 10 * 10;
+        opts.Add(new($"{decade}s", $"{decade}–{current - 6}", decade, current - 6));
+        for (int d = decade - 10; d >= 1960; d -= 10)
             opts.Add(new($"{d}s", $"{d}-talet", d, d + 9));
         opts.Add(new("old", "Äldre än 1960", 0, 1959));
         opts.Add(new("none", "Utan årtal", -1, -1));

@@ -35,7 +35,7 @@ public partial class MovieDetailView : UserControl
         UpdateProgress();
         _ = LoadAsync();
 
-        Action changed = () => Dispatcher.BeginInvoke(new Action(UpdateProgress));
+        Action changed = () => Dispatcher.BeginInvoke(UpdateProgress);
         Loaded += (_, _) => { WatchProgress.Changed -= changed; WatchProgress.Changed += changed; };
         Unloaded += (_, _) => WatchProgress.Changed -= changed;
     }
@@ -70,7 +70,7 @@ public partial class MovieDetailView : UserControl
 
         try
         {
-            var client = new Services.XtreamClient(creds.Value.Server, creds.Value.User, creds.Value.Pass);
+            var client = new XtreamClient(creds.Value.Server, creds.Value.User, creds.Value.Pass);
             var info = await client.GetMovieInfoAsync(_item.Id);
             if (!string.IsNullOrWhiteSpace(info.Plot)) PlotText.Text = info.Plot;
             if (!string.IsNullOrWhiteSpace(info.Director))

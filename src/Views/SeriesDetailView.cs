@@ -101,7 +101,7 @@ public partial class SeriesDetailView : UserControl
         else
         {
             var cur = _all[i];
-            resumeAt = Services.WatchProgress.ResumePosition(Services.WatchProgress.EpisodeKey(_item, cur));
+            resumeAt = WatchProgress.ResumePosition(WatchProgress.EpisodeKey(_item, cur));
             if (cur.Watched && i + 1 < _all.Count) { _next = _all[i + 1]; PlayText.Text = "Spela nästa: " + _next.Code; }
             else if (cur.Watched) { _next = _all[0]; PlayText.Text = "Spela från början: " + _next.Code; }
             else { _next = cur; PlayText.Text = resumeAt > 0 ? "Fortsätt " + cur.Code + " från " + Format.Time(TimeSpan.FromMilliseconds(resumeAt)) : "Fortsätt " + cur.Code; }

@@ -90,7 +90,7 @@ public partial class SettingsView : UserControl
             .Select(a => new CountryChip
             {
                 Code = a.Key,
-                Name = Iptv.Services.Countries.ShortName(a.Key),
+                Name = Countries.ShortName(a.Key),
                 Count = a.Count,
                 IsFavorite = _state.IsFavoriteCountry(a.Key)
             }).ToList();

@@ -5,7 +5,6 @@ using Microsoft.Win32;
 using Iptv.Infrastructure;
 using Iptv.Models;
 using Iptv.Services;
-using WpfRadioButton = System.Windows.Controls.RadioButton;
 
 namespace Iptv.Views;
 

@@ -123,7 +123,7 @@ public partial class VodView : UserControl
     private void BuildCategories()
     {
         var library = _state.Library;
-        var (ordered, sorted, _) = LibraryQuery.Categories(library, _kind, _country);
+        var (ordered, _, _) = LibraryQuery.Categories(library, _kind, _country);
         var inCountry = LibraryQuery.InCountry(library, _kind, _country).ToList();
         var counts = inCountry.GroupBy(i => i.CategoryId).ToDictionary(g => g.Key, g => g.Count());
 
@@ -154,7 +154,7 @@ public partial class VodView : UserControl
         _suppress = false;
 
         var scope = _country == "*" ? "" : " · " + ((CountryOption)CountryBox.SelectedItem).Label.TrimStart(new[] { '★', ' ' });
-        SubTitle.Text = $"{Iptv.Infrastructure.Format.Count(inCountry.Count)} {What}{scope}";
+        SubTitle.Text = $"{Format.Count(inCountry.Count)} {What}{scope}";
     }
 
     private void ApplyFilter()
@@ -185,7 +185,7 @@ public partial class VodView : UserControl
         {
             var items = LibraryQuery.InProgress(library, _kind);
             ResultHeader.Text = "FORTSÄTT TITTA";
-            ResultCount.Text = $"{Iptv.Infrastructure.Format.Count(items.Count)} st";
+            ResultCount.Text = $"{Format.Count(items.Count)} st";
             Posters.EmptyMessage = $"Inga påbörjade {What}.";
             Posters.SetItems(items);
             return;
@@ -198,18 +198,18 @@ public partial class VodView : UserControl
 
         scope = LibraryQuery.FilterYear(scope, YearBox.SelectedItem as YearOption);
         var sortKey = (SortBox.SelectedItem as SortOption)?.Key ?? "added";
-        var items2 = LibraryQuery.Sort(scope, sortKey).ToList();
+        var sorted = LibraryQuery.Sort(scope, sortKey).ToList();
 
         ResultHeader.Text = header;
-        ResultCount.Text = $"{Iptv.Infrastructure.Format.Count(items2.Count)} st";
+        ResultCount.Text = $"{Format.Count(sorted.Count)} st";
         Posters.EmptyMessage = _categoryId == "★" && query.Length == 0
-            ? $"Inga favoriter än. Öppna en {what(_kind)} och klicka på stjärnan."
+            ? $"Inga favoriter än. Öppna en {Singular(_kind)} och klicka på stjärnan."
             : (_country != "*" && query.Length == 0 && YearBox.SelectedIndex <= 0
                 ? $"Inga {What} i valt land. Välj \"Alla länder\" i landslistan."
                 : $"Inga {What} matchar.");
-        Posters.SetItems(items2);
+        Posters.SetItems(sorted);
 
-        static string what(ContentKind kind) => kind == ContentKind.Movie ? "film" : "serie";
+        static string Singular(ContentKind kind) => kind == ContentKind.Movie ? "film" : "serie";
     }
 
     private void Country_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
