@@ -17,15 +17,15 @@ public static class LibraryQuery
     {
         var state = AppState.Current;
         var counts = lib.CategoriesOf(kind)
-            .GroupBy(c => c.Country ?? "–")
+            .GroupBy(c => c.Country ?? Countries.Other)
             .Select(g => (Key: g.Key, Count: g.Count()))
             .OrderByDescending(x => state.IsFavoriteCountry(x.Key))
-            .ThenByDescending(x => x.Key != "–")
+            .ThenByDescending(x => x.Key != Countries.Other)
             .ThenByDescending(x => x.Count)
             .ToList();
-        var options = new List<CountryOption> { new("*", "Alla länder") };
+        var options = new List<CountryOption> { new(CountryOption.All, "Alla länder") };
         if (state.Settings.FavoriteCountries.Count > 0)
-            options.Add(new("★", "★ Mina favoritländer"));
+            options.Add(new(CountryOption.Favorites, "★ Mina favoritländer"));
         foreach (var (key, _) in counts)
         {
             string label = state.IsFavoriteCountry(key) ? "★ " : "";
@@ -40,20 +40,20 @@ public static class LibraryQuery
     {
         var state = AppState.Current;
         var s = state.Settings;
-        if (!s.OnlyFavoriteCountries || s.FavoriteCountries.Count == 0) return "*";
+        if (!s.OnlyFavoriteCountries || s.FavoriteCountries.Count == 0) return CountryOption.All;
         var favCats = lib.CategoriesOf(kind)
             .Where(c => state.IsFavoriteCountry(c.Country))
             .Select(c => c.Id).ToHashSet();
         return favCats.Count > 0 && lib.ItemsOf(kind).Any(i => favCats.Contains(i.CategoryId))
-            ? "★" : "*";
+            ? CountryOption.Favorites : CountryOption.All;
     }
 
     public static bool CategoryInCountry(Category c, string countryKey) =>
         countryKey switch
         {
-            "*" => true,
-            "★" => c.Country == null || AppState.Current.IsFavoriteCountry(c.Country),
-            "–" => c.Country == null,
+            CountryOption.All => true,
+            CountryOption.Favorites => c.Country == null || AppState.Current.IsFavoriteCountry(c.Country),
+            Countries.Other => c.Country == null,
             _ => string.Equals(c.Country, countryKey, StringComparison.OrdinalIgnoreCase),
         };
 
@@ -64,20 +64,17 @@ public static class LibraryQuery
     {
         var state = AppState.Current;
         var cats = lib.CategoriesOf(kind).Where(c => CategoryInCountry(c, countryKey)).ToList();
-        if (countryKey == "★" || countryKey == "*")
+        if (countryKey == CountryOption.Favorites || countryKey == CountryOption.All)
             cats = cats.OrderByDescending(c => state.IsFavoriteCountry(c.Country)).ToList();
-        return (cats, cats.Select(c => c.Id).ToHashSet(), countryKey.AsSpan() switch
-        {
-            "*" or "–" or "★" => true,
-            _ => false,
-        });
+        return (cats, cats.Select(c => c.Id).ToHashSet(),
+            countryKey is CountryOption.All or Countries.Other or CountryOption.Favorites);
     }
 
     /// Filmer/serier i valt land. Landet bestäms av kategorin; innehåll utan
     /// känd kategori tas med för "Alla länder", "Okänt land" och favoritländerna.
     public static IEnumerable<MediaItem> InCountry(Library lib, ContentKind kind, string countryKey)
     {
-        if (countryKey == "*") return lib.ItemsOf(kind);
+        if (countryKey == CountryOption.All) return lib.ItemsOf(kind);
         var (_, ids, allowUncat) = Categories(lib, kind, countryKey);
         var known = lib.CategoriesOf(kind).Select(c => c.Id).ToHashSet();
         return lib.ItemsOf(kind).Where(i => ids.Contains(i.CategoryId)

@@ -20,9 +20,9 @@ public partial class LiveView : UserControl
     private readonly AppState _state = AppState.Current;
     private readonly Debouncer _search = new(220);
 
-    private string _country = "*";
+    private string _country = CountryOption.All;
     private bool _countryChosen;
-    private string _categoryId = "*";
+    private string _categoryId = CategoryRow.AllId;
     private List<MediaItem> _current = [];
     private MediaItem? _selected;
     private CancellationTokenSource? _epgCts;
@@ -101,8 +101,8 @@ public partial class LiveView : UserControl
 
         var rows = new List<CategoryRow>
         {
-            new() { Id = "*", Name = "Alla kanaler", Count = inCountry.Count, Icon = Glyph.All },
-            new() { Id = "★", Name = "Favoriter", Count = library.Live.Count(i => i.IsFavorite), Icon = "\uE735" },
+            new() { Id = CategoryRow.AllId, Name = "Alla kanaler", Count = inCountry.Count, Icon = Glyph.All },
+            new() { Id = CategoryRow.FavoritesId, Name = "Favoriter", Count = library.Live.Count(i => i.IsFavorite), Icon = "\uE735" },
         };
         foreach (var category in categories)
             if (counts.TryGetValue(category.Id, out var count) && count > 0)
@@ -115,7 +115,7 @@ public partial class LiveView : UserControl
         CategoryList.SelectedItem = selected;
         _suppress = false;
 
-        var countryLabel = _country == "*" ? "" : " · " + ((CountryOption)CountryBox.SelectedItem!).Label.TrimStart('★', ' ');
+        var countryLabel = _country == CountryOption.All ? "" : " · " + ((CountryOption)CountryBox.SelectedItem!).Label.TrimStart('★', ' ');
         SubTitle.Text = $"{Format.Count(inCountry.Count)} kanaler{countryLabel}";
     }
 
@@ -133,12 +133,12 @@ public partial class LiveView : UserControl
                 .Where(i => LibraryQuery.Matches(i.Name, query));
             header = $"SÖKRESULTAT FÖR \"{query.ToUpperInvariant()}\"";
         }
-        else if (_categoryId == "*")
+        else if (_categoryId == CategoryRow.AllId)
         {
             filtered = LibraryQuery.InCountry(library, ContentKind.Live, _country);
             header = "ALLA KANALER";
         }
-        else if (_categoryId == "★")
+        else if (_categoryId == CategoryRow.FavoritesId)
         {
             filtered = library.Live.Where(i => i.IsFavorite);
             header = "FAVORITER";
@@ -155,7 +155,7 @@ public partial class LiveView : UserControl
         ChannelHeader.Text = header;
         ChannelCount.Text = $"{Format.Count(_current.Count)} st";
         NoChannels.Visibility = _current.Count == 0 && library.Live.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-        NoChannels.Text = _categoryId == "★" && query.Length == 0
+        NoChannels.Text = _categoryId == CategoryRow.FavoritesId && query.Length == 0
             ? "Inga favoriter än. Klicka på stjärnan vid en kanal."
             : "Inga kanaler matchar.";
 
@@ -166,7 +166,7 @@ public partial class LiveView : UserControl
     private void OnFavoritesChanged()
     {
         BuildCategories();                             // favorites count
-        if (_categoryId == "★")                        // "Favoriter" must reflect an un-star
+        if (_categoryId == CategoryRow.FavoritesId)    // "Favoriter" must reflect an un-star
             ApplyFilter();
         if (_selected is not null)
             DetailFav.IsChecked = _selected.IsFavorite;
@@ -180,7 +180,7 @@ public partial class LiveView : UserControl
             return;
         _country = option.Key;
         _countryChosen = true;
-        _categoryId = "*";   // a category may not exist in this country
+        _categoryId = CategoryRow.AllId;   // a category may not exist in this country
         BuildCategories();
         ApplyFilter();
     }

@@ -17,8 +17,8 @@ public partial class VodView : UserControl
     private readonly AppState _state = AppState.Current;
 
     private readonly Debouncer _search = new(250);
-    private string _country = "*";
-    private string _categoryId = "*";
+    private string _country = CountryOption.All;
+    private string _categoryId = CategoryRow.AllId;
 
     // The country default applies whenever the provider's set changes. A choice the user
     // has made themselves survives a refresh.
@@ -64,7 +64,7 @@ public partial class VodView : UserControl
         {
             if (!IsVisible) { _dirty = true; return; }
             BuildCategories();
-            if (_categoryId == "★") ApplyFilter();
+            if (_categoryId == CategoryRow.FavoritesId) ApplyFilter();
         });
         // A running refresh is not an empty library.
         _state.PropertyChanged += (_, e) =>
@@ -79,7 +79,7 @@ public partial class VodView : UserControl
         {
             if (!IsVisible) { _dirty = true; return; }
             BuildCategories();
-            if (_categoryId == "▶") ApplyFilter();
+            if (_categoryId == CategoryRow.ContinueId) ApplyFilter();
         });
 
         Reload();
@@ -129,16 +129,16 @@ public partial class VodView : UserControl
 
         var rows = new List<CategoryRow>
         {
-            new() { Id = "*", Name = _kind == ContentKind.Movie ? "Alla filmer" : "Alla serier", Count = inCountry.Count },
+            new() { Id = CategoryRow.AllId, Name = _kind == ContentKind.Movie ? "Alla filmer" : "Alla serier", Count = inCountry.Count },
             new()
             {
-                Id = "★", Name = "Favoriter", Icon = "\uE735",
+                Id = CategoryRow.FavoritesId, Name = "Favoriter", Icon = "\uE735",
                 Count = library.ItemsOf(_kind).Count(i => i.IsFavorite),
             },
         };
         var progress = LibraryQuery.InProgress(library, _kind).Count;
         if (progress > 0)
-            rows.Insert(1, new CategoryRow { Id = "▶", Name = "Fortsätt titta", Count = progress, Icon = "\uE768" });
+            rows.Insert(1, new CategoryRow { Id = CategoryRow.ContinueId, Name = "Fortsätt titta", Count = progress, Icon = "\uE768" });
 
         foreach (var category in ordered)
         {
@@ -153,7 +153,7 @@ public partial class VodView : UserControl
         CategoryList.SelectedItem = keep;
         _suppress = false;
 
-        var scope = _country == "*" ? "" : " · " + ((CountryOption)CountryBox.SelectedItem).Label.TrimStart(new[] { '★', ' ' });
+        var scope = _country == CountryOption.All ? "" : " · " + ((CountryOption)CountryBox.SelectedItem).Label.TrimStart(new[] { '★', ' ' });
         SubTitle.Text = $"{Format.Count(inCountry.Count)} {What}{scope}";
     }
 
@@ -171,17 +171,17 @@ public partial class VodView : UserControl
                 .Where(i => LibraryQuery.Matches(i.Name, query));
             header = $"SÖKRESULTAT FÖR \"{query.ToUpperInvariant()}\"";
         }
-        else if (_categoryId == "*")
+        else if (_categoryId == CategoryRow.AllId)
         {
             scope = LibraryQuery.InCountry(library, _kind, _country);
             header = _kind == ContentKind.Movie ? "ALLA FILMER" : "ALLA SERIER";
         }
-        else if (_categoryId == "★")
+        else if (_categoryId == CategoryRow.FavoritesId)
         {
             scope = library.ItemsOf(_kind).Where(i => i.IsFavorite);
             header = "FAVORITER";
         }
-        else if (_categoryId == "▶")
+        else if (_categoryId == CategoryRow.ContinueId)
         {
             var items = LibraryQuery.InProgress(library, _kind);
             ResultHeader.Text = "FORTSÄTT TITTA";
@@ -202,9 +202,9 @@ public partial class VodView : UserControl
 
         ResultHeader.Text = header;
         ResultCount.Text = $"{Format.Count(sorted.Count)} st";
-        Posters.EmptyMessage = _categoryId == "★" && query.Length == 0
+        Posters.EmptyMessage = _categoryId == CategoryRow.FavoritesId && query.Length == 0
             ? $"Inga favoriter än. Öppna en {Singular(_kind)} och klicka på stjärnan."
-            : (_country != "*" && query.Length == 0 && YearBox.SelectedIndex <= 0
+            : (_country != CountryOption.All && query.Length == 0 && YearBox.SelectedIndex <= 0
                 ? $"Inga {What} i valt land. Välj \"Alla länder\" i landslistan."
                 : $"Inga {What} matchar.");
         Posters.SetItems(sorted);
@@ -217,7 +217,7 @@ public partial class VodView : UserControl
         if (_suppress || CountryBox.SelectedItem is not CountryOption option) return;
         _country = option.Key;
         _countryChosen = true;
-        _categoryId = "*";
+        _categoryId = CategoryRow.AllId;
         BuildCategories();
         ApplyFilter();
     }
