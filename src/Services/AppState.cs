@@ -364,7 +364,7 @@ public sealed class AppState : ObservableObject
 }
 
 /// <summary>A series page's content: its details, its seasons (Xtream) or its own episodes (M3U), and the backdrop.</summary>
-public sealed record SeriesDetails(SeriesDetails.Info Item, List<Season> Seasons, List<Episode> Episodes, string? Cover)
+public sealed record SeriesDetails(SeriesDetails.Info Item, List<Season> Seasons, List<Episode> Episodes, string? Backdrop)
 {
     public sealed record Info(int? Year, string? Genre, double? Rating, string? Plot, string? Cast, string? Director, string? Poster);
 }

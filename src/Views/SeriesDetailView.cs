@@ -64,9 +64,9 @@ public partial class SeriesDetailView : UserControl
         CastPanel.Visibility = Visibility.Visible;
         CastText.Text = string.IsNullOrWhiteSpace(cast) ? "Skådespelarinformation finns inte tillgänglig." : cast;
         RemoteImage.SetUrl(Poster, string.IsNullOrWhiteSpace(d.Item.Poster) ? _item.Logo : d.Item.Poster);
-        if (!string.IsNullOrWhiteSpace(d.Cover))
+        if (!string.IsNullOrWhiteSpace(d.Backdrop))
         {
-            RemoteImage.SetUrl(Backdrop, d.Cover);
+            RemoteImage.SetUrl(Backdrop, d.Backdrop);
             Backdrop.Visibility = Visibility.Visible;
         }
 
