@@ -131,15 +131,13 @@ public partial class SeriesDetailView : UserControl
 
     private void SetMeta(int? year, string? genre, double? rating, int? seasons)
     {
+        var bits = new List<string>();
+        if (year.HasValue) bits.Add(year.Value.ToString());
+        if (!string.IsNullOrWhiteSpace(genre)) bits.Add(genre!);
+        if (rating is > 0) bits.Add($"★ {rating:0.0}");
+        _metaBase = string.Join("  ·  ", bits);
         if (seasons is null)
-        {
-            var bits = new List<string>();
-            if (year.HasValue) bits.Add(year.Value.ToString());
-            if (!string.IsNullOrWhiteSpace(genre)) bits.Add(genre!);
-            if (rating is > 0) bits.Add($"★ {rating:0.0}");
-            _metaBase = string.Join("  ·  ", bits);
             MetaText.Text = _metaBase;
-        }
         else
         {
             var s = seasons == 1 ? "1 säsong" : $"{seasons} säsonger";

@@ -84,7 +84,7 @@ public partial class SubscriptionsView : UserControl
     /// <summary>Keeps the host and path of the address visible, hides the query (it may hold login details).</summary>
     private static string MaskUrl(string url)
     {
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.IsFile)
             return File.Exists(url) ? "Fil: " + Path.GetFileName(url) : url;
         return $"{uri.Scheme}://{uri.Authority}{uri.AbsolutePath}" + (uri.Query.Length > 0 ? "?…" : "");
     }
