@@ -24,7 +24,6 @@ public partial class SeriesDetailView : UserControl
     private List<Episode> _all = [];
     private Episode? _next;
     private Season? _shownSeason;
-    private string _metaBase = "";
 
     public SeriesDetailView(MediaItem item, string backText, Action back)
     {
@@ -135,13 +134,13 @@ public partial class SeriesDetailView : UserControl
         if (year.HasValue) bits.Add(year.Value.ToString());
         if (!string.IsNullOrWhiteSpace(genre)) bits.Add(genre!);
         if (rating is > 0) bits.Add($"★ {rating:0.0}");
-        _metaBase = string.Join("  ·  ", bits);
+        var metaBase = string.Join("  ·  ", bits);
         if (seasons is null)
-            MetaText.Text = _metaBase;
+            MetaText.Text = metaBase;
         else
         {
             var s = seasons == 1 ? "1 säsong" : $"{seasons} säsonger";
-            MetaText.Text = _metaBase.Length > 0 ? _metaBase + "  ·  " + s : s;
+            MetaText.Text = metaBase.Length > 0 ? metaBase + "  ·  " + s : s;
         }
     }
 
